@@ -12,6 +12,10 @@ using System.Data;
 
 namespace Jalvavik.Api.Data.MySql
 {
+    /// <summary>
+    /// One connection per driver instance, reused across transactions; the key argument is ignored, so
+    /// all keys share one transaction.
+    /// </summary>
     internal class MySqlDapperDriver : IUnitOfWorkDriver<IDbTransaction>
     {
         private readonly MySqlConnection _connection;
@@ -34,6 +38,7 @@ namespace Jalvavik.Api.Data.MySql
         /// </summary>
         public IDbTransaction BeginTransaction(string key, bool readOnly)
         {
+            // Repeat calls return the open transaction rather than nesting a new one.
             if (_transaction == null)
             {
                 if (_connection.State == System.Data.ConnectionState.Closed)
@@ -64,6 +69,8 @@ namespace Jalvavik.Api.Data.MySql
         {
             // A commit on a driver that never began a transaction does not throw; it only closes
             // the connection.
+            // Committing before any transaction was ever begun is a no-op; only a second commit after
+            // one existed throws.
             if (_transaction == null && _transactionCreated)
             {
                     throw new ApiFatalException("Trying to commit a closed transaction!");
@@ -75,6 +82,7 @@ namespace Jalvavik.Api.Data.MySql
                 _transaction = null;
             }
 
+            // Closing here means the next BeginTransaction reopens and re-runs SET autocommit.
             _connection.Close();
         }
 

@@ -12,6 +12,7 @@ namespace Jalvavik.Api.Data.MySql.Dependency
     {
         public static void UseMySqlDriver(this ApiUnitOfWorkOptions<IDbTransaction> options, string connectionString)
         {
+            // Each call registers a new driver holding its own connection.
             options.UseDriver(new MySqlDapperDriver(connectionString));
         }
     }
