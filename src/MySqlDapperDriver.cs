@@ -41,7 +41,7 @@ namespace Jalvavik.Api.Data.MySql
             // Repeat calls return the open transaction rather than nesting a new one.
             if (_transaction == null)
             {
-                if (_connection.State == System.Data.ConnectionState.Closed)
+                if (_connection.State == ConnectionState.Closed)
                 {
                     _connection.Open();
                     using (MySqlCommand cmd = new MySqlCommand("SET autocommit = 0;", _connection))
