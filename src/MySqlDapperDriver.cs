@@ -73,7 +73,7 @@ namespace Jalvavik.Api.Data.MySql
             // one existed throws.
             if (_transaction == null && _transactionCreated)
             {
-                    throw new ApiFatalException("Trying to commit a closed transaction!");
+                throw new ApiFatalException("Trying to commit a closed transaction!");
             }
 
             if (_transaction != null)
